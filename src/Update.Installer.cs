@@ -40,7 +40,7 @@ internal partial class Program
         Console.ReadLine();
 
         Console.WriteLine("Fetching latest version info...");
-        string versionUrl = "https://updates.example/otbreviewer/version.json";
+        string versionUrl = Environment.GetEnvironmentVariable("OTBREVIEWER_VERSION_URL") ?? "https://updates.example/otbreviewer/version.json";
 
         using (var http = new HttpClient())
         {
