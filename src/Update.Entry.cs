@@ -65,7 +65,7 @@ internal partial class Program
 
             // Move current files to backup instead of deleting them immediately
             // This keeps the app functional if something goes wrong before extraction
-            var filesToBackup = Directory.GetFiles(targetDir, "*", SearchOption.TopDirectoryOnly)
+            var filesToBackup = Directory.GetFiles(targetDir, "*", SearchOption.AllDirectories)
                 .Where(f => !f.EndsWith(".log", StringComparison.OrdinalIgnoreCase)) // Keep logs
                 .ToArray();
 
@@ -74,10 +74,10 @@ internal partial class Program
                 Directory.CreateDirectory(backupDir);
                 foreach (string file in filesToBackup)
                 {
-                    string fileName = Path.GetFileName(file);
-                    string backupFile = Path.Combine(backupDir, fileName);
+                    string backupFile = Path.Combine(backupDir, Path.GetRelativePath(targetDir, file));
                     try
                     {
+                        Directory.CreateDirectory(Path.GetDirectoryName(backupFile)!);
                         File.Move(file, backupFile);
                     }
                     catch
@@ -130,11 +130,10 @@ internal partial class Program
                 Console.Error.WriteLine("Attempting to restore from backup...");
                 try
                 {
-                    var backupFiles = Directory.GetFiles(backupDir);
+                    var backupFiles = Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories);
                     foreach (string file in backupFiles)
                     {
-                        string fileName = Path.GetFileName(file);
-                        string targetFile = Path.Combine(targetDir, fileName);
+                        string targetFile = Path.Combine(targetDir, Path.GetRelativePath(backupDir, file));
                         File.Move(file, targetFile, true);
                     }
                     Directory.Delete(backupDir, true);

@@ -233,8 +233,11 @@ $Shortcut.Save()
             CreateNoWindow = true,
             UseShellExecute = false
         };
-        Process.Start(startInfo)?.WaitForExit(5000);
-        try { File.Delete(scriptPath); } catch { }
+        // A shell still running after five seconds still has the script to read: leave it in temp
+        if (Process.Start(startInfo)?.WaitForExit(5000) != false)
+        {
+            try { File.Delete(scriptPath); } catch { }
+        }
     }
 
     private static string EscapeForPowerShell(string value)

@@ -65,7 +65,12 @@ internal partial class Program
                 Directory.Delete(targetDir, true);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // Keep the shortcut and the uninstall entry of an install that is still partly there
+            Console.Error.WriteLine($"Failed to remove {targetDir}: {ex.Message}");
+            return 1;
+        }
 
         // Remove Desktop Icon
         try
