@@ -1,8 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Text.Json;
-using Microsoft.Win32;
-
 namespace OTBReviewer.Updater;
 
 internal partial class Program
